@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace PelvoBex.Classes
+{
+    class SerializableDeviceStorage
+    {
+        public string Version;
+        public List<Device> Devices;
+    }
+}

@@ -1,0 +1,123 @@
+using System.Windows;
+using System.Windows.Controls;
+using PelvoBex.ViewModels;
+
+namespace PelvoBex.Classes
+{
+    public static class PasswordHelper
+    {
+        public static readonly DependencyProperty PasswordProperty =
+            DependencyProperty.RegisterAttached("Password",
+                typeof(string), typeof(PasswordHelper),
+                new FrameworkPropertyMetadata(string.Empty, OnPasswordPropertyChanged));
+
+        public static readonly DependencyProperty AttachProperty =
+            DependencyProperty.RegisterAttached("Attach",
+                typeof(bool), typeof(PasswordHelper), new PropertyMetadata(false, Attach));
+
+        private static readonly DependencyProperty IsUpdatingProperty =
+            DependencyProperty.RegisterAttached("IsUpdating", typeof(bool), typeof(PasswordHelper));
+
+
+        public static void SetAttach(DependencyObject dp, bool value)
+        {
+            dp.SetValue(AttachProperty, value);
+        }
+
+        public static bool GetAttach(DependencyObject dp)
+        {
+            return (bool) dp.GetValue(AttachProperty);
+        }
+
+        public static string GetPassword(DependencyObject dp)
+        {
+            return (string) dp.GetValue(PasswordProperty);
+        }
+
+        public static void SetPassword(DependencyObject dp, string value)
+        {
+            dp.SetValue(PasswordProperty, value);
+        }
+
+        private static bool GetIsUpdating(DependencyObject dp)
+        {
+            return (bool)dp.GetValue(IsUpdatingProperty);
+        }
+
+        private static void SetIsUpdating(DependencyObject dp, bool value)
+        {
+            dp.SetValue(IsUpdatingProperty, value);
+        }
+
+        private static void OnPasswordPropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(sender is PasswordBox passwordBox))
+                return;
+
+            passwordBox.PasswordChanged -= PasswordChanged;
+
+            // update the other fields too
+            if (passwordBox.DataContext is ApplicationViewModel model)
+            {
+                if (GetIsUpdating(passwordBox))
+                    model.SecurePassword = passwordBox.SecurePassword;
+
+                if (GetIsUpdating(passwordBox) == false)
+                    passwordBox.Password = (string) e.NewValue;
+            }
+
+
+            passwordBox.PasswordChanged += PasswordChanged;
+        }
+
+        private static void OnIsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(sender is PasswordBox passwordBox))
+                return;
+
+            passwordBox.Clear();
+        }
+
+        private static void OnPasswordBoxUnloaded(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is PasswordBox passwordBox))
+                return;
+
+            passwordBox.PasswordChanged -= PasswordChanged;
+            passwordBox.IsEnabledChanged -= OnIsEnabledChanged;
+            passwordBox.Unloaded -= OnPasswordBoxUnloaded;
+            passwordBox.Clear();
+        }
+
+        private static void Attach(DependencyObject sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!(sender is PasswordBox passwordBox))
+                return;
+
+            if ((bool) e.OldValue)
+            {
+                passwordBox.PasswordChanged -= PasswordChanged;
+                passwordBox.Unloaded -= OnPasswordBoxUnloaded;
+                passwordBox.IsEnabledChanged -= OnIsEnabledChanged;
+            }
+
+            if ((bool) e.NewValue)
+            {
+                passwordBox.PasswordChanged += PasswordChanged;
+                passwordBox.Unloaded += OnPasswordBoxUnloaded;
+                passwordBox.IsEnabledChanged += OnIsEnabledChanged;
+            }
+        }
+
+        private static void PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is PasswordBox passwordBox))
+                return;
+
+            SetIsUpdating(passwordBox, true);
+            SetPassword(passwordBox, passwordBox.Password);
+            SetIsUpdating(passwordBox, false);
+        }
+
+    }
+}
