@@ -49,6 +49,8 @@ namespace PelvoBex.Classes
         public void HandleCommandLineOnWindowsQueue(IList<string> args = null)
         {
             sentargs = args;
+            UnsubscribeFromDeviceEvents();
+            CurrentDevice = null;
             HandleCommandLine();
         }
 
@@ -270,7 +272,7 @@ namespace PelvoBex.Classes
             }
         }
 
-        private void OnHelpExecuted()
+        internal void OnHelpExecuted()
         {
             System.Diagnostics.Process.Start("https://docs.vendor.example/en-us/8525/index.htm?cshid=Desktop-Setup-App");
         }
