@@ -18,7 +18,6 @@ namespace PelvoBex.ViewModels
         public ApplicationViewModel()
         {
             DeviceStorage storage = DeviceStorage.Instance;
-            _userName = storage.CurrentDevice.UserName;
             storage.StatusMessageChangedEvent += OnStatusMessageChanged;
             storage.ProgressValueChangedEvent += OnProgressValueChanged;
             storage.DeviceErrorEvent += OnDeviceError;
@@ -84,7 +83,7 @@ namespace PelvoBex.ViewModels
 
         private void OnDeviceError(object sender, DeviceErrorEventArgs e)
         {
-            // a link handed on by a second launch may name another device
+            // the panel shows now: fill it from the device that refused, which a second launch may have changed
             UserName = DeviceStorage.Instance.CurrentDevice.UserName;
             CredentialsRequired = true;
         }
