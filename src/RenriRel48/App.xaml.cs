@@ -36,7 +36,7 @@ namespace PelvoBex
             {
                 DeviceStorage.Instance.HandleCommandLineOnWindowsQueue(args);
                 DeviceStorage.Instance.CurrentDevice?.OnExecuteConnect();
-                MainWindow.Activate();
+                MainWindow?.Activate();
             });
             return true;
         }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Security;
+using System.Reflection;
 using System.Security;
 using Newtonsoft.Json;
 using PelvoBex.Classes;
@@ -29,6 +32,18 @@ namespace RenriRel48.Tests
             Assert.Equal(device.URI, stored.URI);
             Assert.Equal("operator", stored.UserName);
             Assert.Equal("s3cret!", stored.Password);
+            Assert.Equal("pw", new Device("https://proc.example/p.c3p", new Uri("https://proc.example/p.c3p"), "", "operator", "pw").Password);
+        }
+
+        [Fact]
+        public void HttpsRequestsAcceptOnlyATrustedCertificate()
+        {
+            var device = new Device("https://proc.example/p.c3p", new Uri("https://proc.example/p.c3p"), "", "", "");
+            MethodInfo createRequest = typeof(Device).GetMethod("CreateRequest", BindingFlags.NonPublic | BindingFlags.Instance);
+            var request = (HttpWebRequest)createRequest.Invoke(device, new object[] { "https://proc.example/p.c3p", "GET" });
+
+            Assert.False(request.ServerCertificateValidationCallback(request, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.True(request.ServerCertificateValidationCallback(request, null, null, SslPolicyErrors.None));
         }
 
         [Fact]

@@ -146,7 +146,7 @@ namespace PelvoBex.Classes
             }
             else if (_securePassword == null)
             {
-                return "";
+                return _password ?? "";
             }
             else
             {
@@ -342,7 +342,7 @@ namespace PelvoBex.Classes
                                         ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.Forbidden)
                                     {
                                         Logger.Log("Response to Login attempt was " + HttpStatusCode.Forbidden);
-                                        if (UserName.Length > 0)
+                                        if (UserName != null && UserName.Length > 0)
                                         {
                                             MessageBox.Show("Access Denied. Check user name and password", "Credentials Required");
                                         }
@@ -364,6 +364,7 @@ namespace PelvoBex.Classes
                                     cookies.Add(lastHttpWebResponse.Cookies);
                                 }
                                 loginResponse.Close();
+                                currentState = ConnectState.ErrorState;
                                 if (lastHttpWebResponse != null &&
                                     lastHttpWebResponse.StatusCode == HttpStatusCode.Moved)
                                 {
@@ -603,7 +604,7 @@ namespace PelvoBex.Classes
             httpWebRequest.Method = method;
             httpWebRequest.ContentLength = 0;
             httpWebRequest.AllowAutoRedirect = false;
-            httpWebRequest.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((o, cert, chain, error) => true);
+            httpWebRequest.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((o, cert, chain, error) => error == SslPolicyErrors.None);
             return httpWebRequest;
         }
 

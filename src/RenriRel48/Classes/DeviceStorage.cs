@@ -49,7 +49,10 @@ namespace PelvoBex.Classes
         public void HandleCommandLineOnWindowsQueue(IList<string> args = null)
         {
             sentargs = args;
-            UnsubscribeFromDeviceEvents();
+            if (CurrentDevice != null)
+            {
+                UnsubscribeFromDeviceEvents();
+            }
             CurrentDevice = null;
             HandleCommandLine();
         }
