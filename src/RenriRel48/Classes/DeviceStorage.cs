@@ -80,18 +80,13 @@ namespace PelvoBex.Classes
                 {
                     return _instance;
                 }
-                try
+                lock (InstanceLocker)
                 {
-                    Monitor.Enter(InstanceLocker);
                     if (_instance == null)
                     {
                         _instance = new DeviceStorage();
                         _instance.DeSerialize();
                     }
-                }
-                finally
-                {
-                    Monitor.Exit(InstanceLocker);
                 }
 
                 return _instance;
@@ -210,11 +205,11 @@ namespace PelvoBex.Classes
             // inspect _instance.all Devices to see if there is a match
             // to this uri... if so,  use that one.
 
-            foreach (var dscoveredDevice in _instance._allDevices)
+            foreach (var discoveredDevice in _instance._allDevices)
             {
-                if (dscoveredDevice.URI.AbsoluteUri == uri.AbsoluteUri)
+                if (discoveredDevice.URI.AbsoluteUri == uri.AbsoluteUri)
                 {
-                    this.CurrentDevice = dscoveredDevice;
+                    this.CurrentDevice = discoveredDevice;
                     this.CurrentDevice.UriParameters = urlArguments;
                     break;
                 }
