@@ -58,8 +58,7 @@ namespace PelvoBex.Classes
         {
             try
             {
-                UriBuilder crestronNetDesktopURI = new UriBuilder(urlString);
-                return crestronNetDesktopURI.Uri;
+                return new UriBuilder(urlString).Uri;
             }
             catch(Exception )
             {
@@ -117,8 +116,7 @@ namespace PelvoBex.Classes
                     if(_userName != null)
                     {
                         var encoding = new System.Text.UnicodeEncoding();
-                        var buffer = EncryptDecrypter.Encrypt(encoding.GetBytes(_userName));
-                        UserBytes = buffer;
+                        UserBytes = EncryptDecrypter.Encrypt(encoding.GetBytes(_userName));
                     }
                 }
             }
@@ -140,9 +138,9 @@ namespace PelvoBex.Classes
             if (_securePassword == null && PasswordBytes != null)
             {
                 var encoding = new System.Text.UnicodeEncoding();
-                byte[] decyptedBytePassword = EncryptDecrypter.Decrypt(PasswordBytes);
+                byte[] decryptedBytePassword = EncryptDecrypter.Decrypt(PasswordBytes);
 
-                return encoding.GetString(decyptedBytePassword, 0, decyptedBytePassword.Length);
+                return encoding.GetString(decryptedBytePassword, 0, decryptedBytePassword.Length);
             }
             else if (_securePassword == null)
             {
@@ -175,8 +173,7 @@ namespace PelvoBex.Classes
                     _securePassword = value;
                     var encoding = new System.Text.UnicodeEncoding();
                     string passwordUnencryptedString = GetPasswordFromSecureString();
-                    var bytes = EncryptDecrypter.Encrypt(encoding.GetBytes(passwordUnencryptedString));
-                    PasswordBytes = bytes;
+                    PasswordBytes = EncryptDecrypter.Encrypt(encoding.GetBytes(passwordUnencryptedString));
                 }
             }
         }
@@ -396,8 +393,7 @@ namespace PelvoBex.Classes
 
                                 try
                                 {
-                                    HttpWebResponse response = GetResponse(httpWebRequest, Logger);
-                                    lastHttpWebResponse = response;
+                                    lastHttpWebResponse = GetResponse(httpWebRequest, Logger);
                                 }
                                 catch (WebException ex)
                                 {
@@ -452,8 +448,7 @@ namespace PelvoBex.Classes
                                 }
                                 try
                                 {
-                                    HttpWebResponse response = GetResponse(httpWebRequest, Logger);
-                                    lastHttpWebResponse = response;
+                                    lastHttpWebResponse = GetResponse(httpWebRequest, Logger);
                                 }
                                 catch (WebException ex)
                                 {
@@ -547,7 +542,7 @@ namespace PelvoBex.Classes
                                     FileStream fileStream = File.OpenWrite(_downloadFullFilePath);
                                     RaiseDeviceStatusChanged("Loading Project File.");
                                     Logger.Log("Saved to " + _downloadFullFilePath);
-                                    double onePercent = 100D / (double)(lastHttpWebResponse.ContentLength / 4096L);
+                                    double onePercent = 100D / (lastHttpWebResponse.ContentLength / buffer.Length);
                                     using (Stream responsestream = lastHttpWebResponse.GetResponseStream())
                                     {
                                         int bytesRead = responsestream.Read(buffer, 0, buffer.Length);
@@ -604,15 +599,14 @@ namespace PelvoBex.Classes
             httpWebRequest.Method = method;
             httpWebRequest.ContentLength = 0;
             httpWebRequest.AllowAutoRedirect = false;
-            httpWebRequest.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((o, cert, chain, error) => error == SslPolicyErrors.None);
+            httpWebRequest.ServerCertificateValidationCallback = (o, cert, chain, error) => error == SslPolicyErrors.None;
             return httpWebRequest;
         }
 
         private HttpWebResponse GetResponse(HttpWebRequest httpWebRequest, SimpleLogger Logger)
         {
             Logger.Log(HttpWebRequestDump(httpWebRequest));
-            HttpWebResponse httpWebResponse = null;
-            httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
             Logger.Log(HttpWebResponseDump(httpWebResponse));
             return httpWebResponse;
@@ -621,14 +615,12 @@ namespace PelvoBex.Classes
         private string HttpWebRequestDump(HttpWebRequest httpWebRequest)
         {
             var requestInfo = new { httpWebRequest.Method, httpWebRequest.RequestUri, httpWebRequest.Referer, httpWebRequest.ContentType, httpWebRequest.ContentLength };
-            string httpWebRequestString = Newtonsoft.Json.JsonConvert.SerializeObject(requestInfo,Formatting.Indented);
-            return httpWebRequestString;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(requestInfo,Formatting.Indented);
         }
-        private string HttpWebResponseDump(HttpWebResponse httpWebResponseDump)
+        private string HttpWebResponseDump(HttpWebResponse httpWebResponse)
         {
-            var responseInfo = new { httpWebResponseDump.StatusCode, httpWebResponseDump.StatusDescription, httpWebResponseDump.ResponseUri, httpWebResponseDump.ContentType, httpWebResponseDump.ContentLength };
-            string httpWebResponseString = Newtonsoft.Json.JsonConvert.SerializeObject(responseInfo, Formatting.Indented);
-            return httpWebResponseString;
+            var responseInfo = new { httpWebResponse.StatusCode, httpWebResponse.StatusDescription, httpWebResponse.ResponseUri, httpWebResponse.ContentType, httpWebResponse.ContentLength };
+            return Newtonsoft.Json.JsonConvert.SerializeObject(responseInfo, Formatting.Indented);
         }
     }
 }
